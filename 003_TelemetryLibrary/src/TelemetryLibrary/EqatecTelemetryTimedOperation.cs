@@ -37,6 +37,7 @@ namespace TelemetryLibrary
                 var elapsed = _watch.Elapsed;
                 _watch.Stop();
                 _timingScope.Complete();
+                _isRunning = false;
                 return elapsed;
             }
             else
@@ -49,6 +50,7 @@ namespace TelemetryLibrary
             {
                 _watch.Stop();
                 _timingScope.Cancel();
+                _isRunning = false;
             }
         }
 
@@ -63,6 +65,7 @@ namespace TelemetryLibrary
                 if (_isRunning)
                     Cancel();
                 _timingScope.Dispose();
+                _isDisposed = true;
             }
         }
 

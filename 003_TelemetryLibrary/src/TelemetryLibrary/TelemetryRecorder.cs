@@ -198,6 +198,7 @@ namespace TelemetryLibrary
                 _watch.Stop();
                 _timingScope.Complete();
                 _timedEvent.End();
+                _isRunning = false;
                 return elapsed;
             }
             else
@@ -211,6 +212,7 @@ namespace TelemetryLibrary
                 _watch.Stop();
                 _timingScope.Cancel();
                 _timedEvent.Cancel();
+                _isRunning = false;
             }
         }
 
@@ -226,6 +228,7 @@ namespace TelemetryLibrary
                     Cancel();
                 _timingScope.Dispose();
                 _timedEvent.Dispose();
+                _isDisposed = true;
             }
         }
 

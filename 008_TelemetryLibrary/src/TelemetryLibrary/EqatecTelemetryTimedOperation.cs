@@ -33,8 +33,6 @@ namespace TelemetryLibrary
 
             //Set fields
             this._timingScope = timingScope;
-            // _isRunning is never cleared, so End and Cancel can each reach the scope again after
-            // the first call.
             this._isRunning = true;
 
             //Start watch as the last operation
@@ -51,6 +49,7 @@ namespace TelemetryLibrary
 
                 this._watch.Stop();
                 this._timingScope.Complete();
+                this._isRunning = false;
 
                 return elapsed;
             }
@@ -65,11 +64,12 @@ namespace TelemetryLibrary
             {
                 this._watch.Stop();
                 this._timingScope.Cancel();
+                this._isRunning = false;
             }
         }
 
         /// <summary>
-        /// _isDisposed is never set, so repeated Dispose calls dispose the scope again.
+        /// A still-running scope is cancelled first; the scope is disposed only once.
         /// </summary>
         public void Dispose()
         {
@@ -81,6 +81,7 @@ namespace TelemetryLibrary
                 }
 
                 this._timingScope.Dispose();
+                this._isDisposed = true;
             }
         }
     }

@@ -33,8 +33,6 @@ namespace TelemetryLibrary
             //Set fields
             this._timingScope = timingScope;
             this._timedEvent = timedEvent;
-            // _isRunning stays true after End or Cancel, so repeated calls reach both backends
-            // again.
             this._isRunning = true;
 
             //Start watch as the last operation
@@ -55,6 +53,7 @@ namespace TelemetryLibrary
                 this._watch.Stop();
                 this._timingScope.Complete();
                 this._timedEvent.End();
+                this._isRunning = false;
 
                 return elapsed;
             }
@@ -69,12 +68,13 @@ namespace TelemetryLibrary
                 this._watch.Stop();
                 this._timingScope.Cancel();
                 this._timedEvent.Cancel();
+                this._isRunning = false;
             }
         }
 
         /// <summary>
-        /// _isDisposed is never set; each call cancels and disposes both backends again. The scope
-        /// is disposed before the timed event.
+        /// Cancels both backends if still running, then disposes them once. The scope is disposed
+        /// before the timed event.
         /// </summary>
         public void Dispose()
         {
@@ -87,6 +87,7 @@ namespace TelemetryLibrary
 
                 this._timingScope.Dispose();
                 this._timedEvent.Dispose();
+                this._isDisposed = true;
             }
         }
 
