@@ -29,14 +29,12 @@ namespace TfbSetVersion
         {
             // these parameters are only here to show a friendly message to those upgrading existing workflows
             #region Depricated
-            if (!string.IsNullOrEmpty(Arguments.DepricatedAliasCr))
+            if (!string.IsNullOrEmpty(Arguments.DepricatedAliasC))
             {
                 WriteWarning(@"/c was depricated. Please use /company instead.");
                 return ExitCodes.NothingSucceeded;
             }
 
-            // This check also runs on DepricatedAliasCr, so this message is never reached. The /cr
-            // case always stops at the check above.
             if (!string.IsNullOrEmpty(Arguments.DepricatedAliasCr))
             {
                 WriteWarning(@"/cr was depricated. Please use /copyright instead.");
