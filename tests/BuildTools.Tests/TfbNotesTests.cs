@@ -19,6 +19,7 @@ namespace BuildTools.Tests
         public void WritesTheNotesOfTheBuild()
         {
             Assert.Equal(0, this.tool.Run(this.folder, "/cc", "/txt:notes.txt", "/xml:notes.xml"));
+            Assert.Contains("Binaries directory created.", this.tool.Output);
 
             var text = File.ReadAllText(Path.Combine(this.folder, "bin", "notes.txt"));
             Assert.Contains("  BuildNumber      : Nightly_1.2.3.4", text);

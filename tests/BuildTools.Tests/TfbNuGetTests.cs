@@ -48,7 +48,7 @@ namespace BuildTools.Tests
         [Fact]
         public void PacksAndPublishesWithSymbols()
         {
-            Assert.Equal(0, this.tool.Run(this.folder, "/prerelease:beta", "/copyright:(C) $(Year) Example", "/title:$(Filename) $(Value)", "/ReleaseNotes"));
+            Assert.Equal(0, this.tool.Run(this.folder, "/prerelease:beta", "/copyright:(C) $(Year) Example", "/title:$(Filename) $(Value)", "/id:$(Value).Beta", "/ReleaseNotes"));
 
             var nuSpec = File.ReadAllText(this.nuSpecFile);
             Assert.Contains("<version>1.2.3-beta0004</version>", nuSpec);
@@ -56,14 +56,14 @@ namespace BuildTools.Tests
             Assert.Contains("<title>Example.Tools Tools</title>", nuSpec);
             Assert.Contains("50% more (tests) &amp; notes", nuSpec);
             Assert.Contains("Skipped publishing", this.tool.Output);
-            Assert.True(File.Exists(Path.Combine(this.folder, "bin", "Example.Tools.1.2.3-beta0004.nupkg")));
+            Assert.True(File.Exists(Path.Combine(this.folder, "bin", "Example.Tools.Beta.1.2.3-beta0004.nupkg")));
 
             var feed = Directory.CreateDirectory(Path.Combine(this.folder, "feed")).FullName;
             var symbols = Directory.CreateDirectory(Path.Combine(this.folder, "symbols")).FullName;
             Assert.Equal(0, this.tool.Run(this.folder, "/server:" + new Uri(feed).AbsoluteUri, "/key:secret", "/SymbolServer:" + new Uri(symbols).AbsoluteUri));
 
             Assert.Contains("<version>1.2.3.4</version>", File.ReadAllText(this.nuSpecFile));
-            Assert.True(File.Exists(Path.Combine(feed, "Example.Tools.1.2.3.4.nupkg")));
+            Assert.True(File.Exists(Path.Combine(feed, "Example.Tools.Beta.1.2.3.4.nupkg")));
             using (var package = ZipFile.OpenRead(Directory.GetFiles(symbols).Single()))
             {
                 Assert.Contains(package.Entries, e => e.FullName == "lib/net48/BaseLibrary.pdb");
