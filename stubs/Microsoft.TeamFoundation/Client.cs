@@ -46,23 +46,25 @@ namespace Microsoft.TeamFoundation.Client
         {
             get
             {
-                if (this.state == null)
-                {
-                    if (!this.uri.IsFile)
-                    {
-                        throw new NotSupportedException("TF400324: The collection " + this.uri + " is not available (only file: collections are).");
-                    }
-
-                    this.state = XDocument.Load(this.uri.LocalPath).Root;
-                }
-
+                this.EnsureAuthenticated();
                 return this.state;
             }
         }
 
+        /// <summary>
+        /// Reading the collection's file stands for connecting to its server.
+        /// </summary>
         public void EnsureAuthenticated()
         {
-            this.State.ToString();
+            if (this.state == null)
+            {
+                if (!this.uri.IsFile)
+                {
+                    throw new NotSupportedException("TF400324: The collection " + this.uri + " is not available (only file: collections are).");
+                }
+
+                this.state = XDocument.Load(this.uri.LocalPath).Root;
+            }
         }
 
         public T GetService<T>()
