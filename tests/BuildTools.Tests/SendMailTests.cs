@@ -23,6 +23,8 @@ namespace BuildTools.Tests
             {
                 Assert.Equal(0, this.tool.Run(this.folder, this.Mail(server.Port, "/Attach:log.txt", "/u:builder", "/p:secret")));
 
+                Assert.DoesNotContain("TrackFeatureCancel", this.tool.Error);
+
                 var mail = server.WaitForOutput("END MESSAGE");
                 Assert.Contains("Subject: Build done", mail);
                 Assert.Contains("Precedence: bulk", mail);

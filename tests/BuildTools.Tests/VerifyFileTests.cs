@@ -21,6 +21,8 @@ namespace BuildTools.Tests
             Assert.Equal(0, this.tool.Run(this.folder, "/in:.", "/Name:buildtools", "/Copyright:Copyright", "/Verbose", "/CreateVersionFile"));
 
             Assert.Contains("2 files verified", this.tool.Output);
+            Assert.Contains("[Analytics] TrackFeatureStop VerifyFile", this.tool.Error);
+            Assert.DoesNotContain("TrackFeatureCancel", this.tool.Error);
             Assert.Contains("File version      : 1.0.0.0", this.tool.Output);
             Assert.Equal("1.0.0.0", File.ReadAllText(Path.Combine(this.folder, "VsCheckRef.Version.txt")));
         }
