@@ -35,6 +35,7 @@ namespace BuildTools.Tests
         {
             File.WriteAllText(Path.Combine(this.folder, "ok.bat"), "echo compiled: $TFB_COMPILATIONSTATUS tests: $TFB_TESTSTATUS\n");
             File.WriteAllText(Path.Combine(this.folder, "fail.bat"), "echo broken >&2\nexit 3\n");
+            File.WriteAllText(Path.Combine(this.folder, "report.ps1"), "Write-Output \"tests: $env:TFB_TESTSTATUS\"\nexit 4\n");
 
             Assert.Equal(0, this.tool.Run(this.folder, "/run:ok.bat"));
             Assert.Contains("[cmd.exe] compiled: Succeeded tests: Failed", this.tool.Output);
@@ -46,6 +47,10 @@ namespace BuildTools.Tests
 
             Assert.Equal(0, this.tool.Run(this.folder, "/run:fail.bat", "/OnErrorResumeNext"));
             Assert.Contains("Ignoring exit code.", this.tool.Output);
+
+            Assert.Equal(1, this.tool.Run(this.folder, "/run:report.ps1"));
+            Assert.Contains("[powershell.exe] tests: Failed", this.tool.Output);
+            Assert.Contains("Exit Code = 4", this.tool.Output);
         }
 
         [Fact]
