@@ -69,7 +69,7 @@ namespace BuildTools.Tests
             Assert.Equal(0, this.tool.Run(this.folder));
 
             Assert.Contains("Using TF_BUILD_BINARIESDIRECTORY", this.tool.Output);
-            Assert.Equal(new[] { "app.exe", "lib.dll", "readme.txt" }, this.Entries("drop/Nightly_20131023.2"));
+            Assert.Equal(new[] { "app.exe", "lib.dll", "readme.txt" }, this.Entries("drop/Nightly_20131023.2.zip"));
         }
 
         [Fact]

@@ -54,6 +54,20 @@ namespace BuildTools.Tests
         }
 
         [Fact]
+        public void RunsAScriptWithLongOutputFromAPathWithSpaces()
+        {
+            // A value left from an earlier run is replaced, and more output than a pipe holds is
+            // echoed whole.
+            Directory.CreateDirectory(Path.Combine(this.folder, "build scripts"));
+            File.WriteAllText(Path.Combine(this.folder, "build scripts", "long.bat"), "seq 1 20000\necho tests: $TFB_TESTSTATUS\n");
+            this.tool.Environment["TFB_TESTSTATUS"] = "Stale";
+
+            Assert.Equal(0, this.tool.Run(this.folder, "/run:build scripts/long.bat"));
+            Assert.Contains("[cmd.exe] 20000", this.tool.Output);
+            Assert.Contains("[cmd.exe] tests: Failed", this.tool.Output);
+        }
+
+        [Fact]
         public void NeedsTheCollectionAndAnExistingBuild()
         {
             this.tool.Environment["TF_BUILD_BUILDURI"] = "vstfs:///Build/Build/404";

@@ -70,6 +70,24 @@ namespace BuildTools.Tests
             }
         }
 
+        [Fact]
+        public void PacksVerboselyAPackageOfManyFiles()
+        {
+            // nuget's detailed pack lists every file, more than a pipe holds.
+            Directory.CreateDirectory(Path.Combine(this.folder, "bin", "many"));
+            for (var i = 0; i < 1500; i++)
+            {
+                File.WriteAllText(Path.Combine(this.folder, "bin", "many", "file_with_a_reasonably_long_name_number_" + i + ".txt"), "x");
+            }
+
+            File.SetAttributes(this.nuSpecFile, FileAttributes.Normal);
+            File.WriteAllText(this.nuSpecFile, NuSpec.Replace("</files>", "<file src=\"many/*.txt\" target=\"content\" /></files>"));
+
+            Assert.Equal(0, this.tool.Run(this.folder, "/Verbose"));
+            Assert.Contains("Successfully created package", this.tool.Output);
+            Assert.True(File.Exists(Path.Combine(this.folder, "bin", "Example.Tools.1.2.3.4.nupkg")));
+        }
+
         [Theory]
         [InlineData("/cr was depricated.", "/cr:Example")]
         [InlineData("Please specify both the NuGet server URL and the API Key.", "/server:file:///tmp/feed")]

@@ -55,7 +55,7 @@ namespace CreateZip
                         // Other:
                         var buildNum = Environment.GetEnvironmentVariable("TF_BUILD_BUILDNUMBER");
                         // Set inside the input folder:
-                        outputFile = Path.Combine(envPath, string.IsNullOrEmpty(buildNum) ? "Output.zip" : buildNum);
+                        outputFile = Path.Combine(envPath, string.IsNullOrEmpty(buildNum) ? "Output.zip" : buildNum + ".zip");
 
                         WriteLine("Output set to: {0}", outputFile);
                     }
@@ -84,7 +84,7 @@ namespace CreateZip
                 }
 
                 // Show warnings:
-                if (!string.IsNullOrEmpty(searchPattern))
+                if (!string.IsNullOrEmpty(searchPattern) && searchPattern != "*.*")
                 {
                     WriteLine(@"Search Pattern was specified, but it's ignored when zipping a single file.");
                 }
@@ -120,9 +120,9 @@ namespace CreateZip
                 // Basically same name as directory:
                 if (string.IsNullOrEmpty(outputFile))
                 {
-                    // Example: "C:\drop" gives "drop.zip", relative to the current directory
-                    // rather than inside the input folder.
-                    outputFile = Path.GetFileName(inputPath) + ".zip";
+                    // Example: "C:\drop" or "C:\drop\" gives "drop.zip", relative to the current
+                    // directory rather than inside the input folder.
+                    outputFile = Path.GetFileName(inputPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)) + ".zip";
                     WriteLine("Output set to: {0}", outputFile);
                 }
 

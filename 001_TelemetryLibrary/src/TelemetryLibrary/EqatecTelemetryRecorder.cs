@@ -124,12 +124,14 @@ public void TrackValue(string featureName, long trackedValue)
 
         /// <summary>
         /// Rewrites the private message field of this exception and of each inner exception,
-        /// mutating the caller's exception objects. Throws if a type lacks the field.
+        /// mutating the caller's exception objects. The field is Exception's own, read without
+        /// what a derived type adds to Message.
         /// </summary>
         private void RemoveSensitiveData(Exception ex)
         {
             // Message is readonly... so let's use reflection to set it directly:
-            ex.GetType().GetField("_message", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(ex, RemoveSensitiveData(ex.Message));
+            var messageField = typeof(Exception).GetField("_message", BindingFlags.NonPublic | BindingFlags.Instance);
+            messageField.SetValue(ex, RemoveSensitiveData((string)messageField.GetValue(ex) ?? ex.Message));
 
             // Recursive step:
             if (ex.InnerException != null)
@@ -149,9 +151,8 @@ public void TrackValue(string featureName, long trackedValue)
             sensitiveData.Add(Environment.UserName);
             sensitiveData.Add(Environment.UserDomainName);
 
-            // The names go into the regex unescaped, so regex characters in them act as pattern
-            // syntax.
-            var regex = "(?:" + string.Join("|", sensitiveData) + ")";
+            // The names are escaped, so regex characters in them match as they are.
+            var regex = "(?:" + string.Join("|", sensitiveData.ConvertAll(Regex.Escape)) + ")";
 
             return Regex.Replace(textWithSensitiveData, regex, "<value>", RegexOptions.IgnoreCase);
         }

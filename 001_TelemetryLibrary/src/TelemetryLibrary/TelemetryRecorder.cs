@@ -143,15 +143,15 @@ namespace TelemetryLibrary
             monitor.TrackException(ex);
             monitor.ForceSync();
 
-            // Sent after scrubbing, but ToString also includes the stack trace, which is not
-            // scrubbed.
-            ServerAnalytics.CurrentRequest.LogEvent(ex.ToString());
+            // ToString also includes the stack trace, so the whole text is scrubbed.
+            ServerAnalytics.CurrentRequest.LogEvent(RemoveSensitiveData(ex.ToString()));
         }
 
         private void RemoveSensitiveData(Exception ex)
         {
             // Message is readonly... so let's use reflection to set it directly:
-            ex.GetType().GetField("_message", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(ex, RemoveSensitiveData(ex.Message));
+            var messageField = typeof(Exception).GetField("_message", BindingFlags.NonPublic | BindingFlags.Instance);
+            messageField.SetValue(ex, RemoveSensitiveData((string)messageField.GetValue(ex) ?? ex.Message));
 
             // Recursive step:
             if (ex.InnerException != null)
@@ -161,7 +161,7 @@ namespace TelemetryLibrary
         }
 
         /// <summary>
-        /// Names are inserted into the regex unescaped. Example: "User BOB on PC1" gives "User
+        /// Names are inserted into the regex escaped. Example: "User BOB on PC1" gives "User
         /// &lt;value&gt; on &lt;value&gt;".
         /// </summary>
         private string RemoveSensitiveData(string textWithSensitiveData)
@@ -171,7 +171,7 @@ namespace TelemetryLibrary
             sensitiveData.Add(Environment.UserName);
             sensitiveData.Add(Environment.UserDomainName);
 
-            var regex = "(?:" + string.Join("|", sensitiveData) + ")";
+            var regex = "(?:" + string.Join("|", sensitiveData.ConvertAll(Regex.Escape)) + ")";
 
             return Regex.Replace(textWithSensitiveData, regex, "<value>", RegexOptions.IgnoreCase);
         }

@@ -112,9 +112,8 @@ namespace TelemetryLibrary
         /// </summary>
         private void RemoveSensitiveData(Exception ex)
         {
-            ex.GetType()
-                .GetField("_message", BindingFlags.Instance | BindingFlags.NonPublic)
-                .SetValue(ex, RemoveSensitiveData(ex.Message));
+            var messageField = typeof(Exception).GetField("_message", BindingFlags.Instance | BindingFlags.NonPublic);
+            messageField.SetValue(ex, RemoveSensitiveData((string)messageField.GetValue(ex) ?? ex.Message));
 
             if (ex.InnerException != null)
             {
@@ -130,9 +129,9 @@ namespace TelemetryLibrary
             sensitiveFragments.Add(Environment.UserDomainName);
 
             // The fragments are joined as a non-capturing alternation, e.g. "(?:PC1|bob|CORP)",
-            // and every case-insensitive match becomes "<value>". They are not escaped, so any
-            // regex characters in them act as pattern syntax.
-            string joinedFragmentsPattern = "(?:" + string.Join("|", sensitiveFragments) + ")";
+            // and every case-insensitive match becomes "<value>". They are escaped, so any
+            // regex characters in them match as they are.
+            string joinedFragmentsPattern = "(?:" + string.Join("|", sensitiveFragments.ConvertAll(Regex.Escape)) + ")";
 
             return Regex.Replace(textWithSensitiveData, joinedFragmentsPattern,
                 "<value>",

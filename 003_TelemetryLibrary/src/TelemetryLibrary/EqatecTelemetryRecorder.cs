@@ -103,7 +103,8 @@ namespace TelemetryLibrary
         {
             // Overwrites the private _message field through reflection, because Message has no
             // setter; then recurses into the inner chain.
-            ex.GetType().GetField("_message", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(ex, RemoveSensitiveData(ex.Message));
+            var messageField = typeof(Exception).GetField("_message", BindingFlags.NonPublic | BindingFlags.Instance);
+            messageField.SetValue(ex, RemoveSensitiveData((string)messageField.GetValue(ex) ?? ex.Message));
             if (ex.InnerException != null)
                 RemoveSensitiveData(ex.InnerException);
         }
@@ -117,7 +118,7 @@ namespace TelemetryLibrary
 
             // Joins the names as regex alternatives. For machine "PC1" and user "bob", "PC1\bob
             // failed" becomes "<value>\<value> failed".
-            string patternMask = @"(?:" + string.Join("|", sensitiveValues) + @")";
+            string patternMask = @"(?:" + string.Join("|", sensitiveValues.ConvertAll(Regex.Escape)) + @")";
             return Regex.Replace(textWithSensitiveData, patternMask, "<value>", RegexOptions.IgnoreCase);
         }
 

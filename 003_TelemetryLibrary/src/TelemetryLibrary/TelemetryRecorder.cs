@@ -119,7 +119,7 @@ namespace TelemetryLibrary
 
         /// <summary>
         /// Masks the message first, then sends to the monitor and to Application Insights;
-        /// ex.ToString uses the masked message.
+        /// ex.ToString uses the masked message and is masked as a whole, stack trace included.
         /// </summary>
         public void TrackException(Exception ex)
         {
@@ -134,12 +134,13 @@ namespace TelemetryLibrary
 
             monitor.TrackException(ex);
             monitor.ForceSync();
-            ServerAnalytics.CurrentRequest.LogEvent(ex.ToString());
+            ServerAnalytics.CurrentRequest.LogEvent(this.RemoveSensitiveData(ex.ToString()));
         }
 
         private void RemoveSensitiveData(Exception ex)
         {
-            ex.GetType().GetField("_message", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(ex, RemoveSensitiveData(ex.Message));
+            var messageField = typeof(Exception).GetField("_message", BindingFlags.NonPublic | BindingFlags.Instance);
+            messageField.SetValue(ex, RemoveSensitiveData((string)messageField.GetValue(ex) ?? ex.Message));
             if (ex.InnerException != null)
                 RemoveSensitiveData(ex.InnerException);
         }
@@ -151,7 +152,7 @@ namespace TelemetryLibrary
             sensitiveValues.Add(Environment.UserName);
             sensitiveValues.Add(Environment.UserDomainName);
 
-            string patternMask = @"(?:" + string.Join("|", sensitiveValues) + @")";
+            string patternMask = @"(?:" + string.Join("|", sensitiveValues.ConvertAll(Regex.Escape)) + @")";
             return Regex.Replace(textWithSensitiveData, patternMask, "<value>", RegexOptions.IgnoreCase);
         }
 

@@ -114,9 +114,8 @@ namespace TelemetryLibrary
         /// </summary>
         private void RemoveSensitiveData(Exception ex)
         {
-            ex.GetType()
-              .GetField("_message", BindingFlags.NonPublic | BindingFlags.Instance)
-              .SetValue(ex, this.RemoveSensitiveData(ex.Message));
+            var messageField = typeof(Exception).GetField("_message", BindingFlags.NonPublic | BindingFlags.Instance);
+            messageField.SetValue(ex, this.RemoveSensitiveData((string)messageField.GetValue(ex) ?? ex.Message));
 
             if (ex.InnerException != null)
             {
@@ -131,9 +130,9 @@ namespace TelemetryLibrary
             sensitives.Add(Environment.UserName);
             sensitives.Add(Environment.UserDomainName);
 
-            // Names are joined unescaped, so regex characters in a name change the pattern. For
+            // Names are joined escaped, so regex characters in a name match as they are. For
             // example, "PC01|bob|CORP" yields "(?:PC01|bob|CORP)".
-            string pattern = "(?:" + string.Join("|", sensitives) + ")";
+            string pattern = "(?:" + string.Join("|", sensitives.ConvertAll(Regex.Escape)) + ")";
 
             return Regex.Replace(textWithSensitiveData, pattern, "<value>", RegexOptions.IgnoreCase);
         }

@@ -135,16 +135,15 @@ namespace TelemetryLibrary
 
             this.monitor.ForceSync();
 
-            // The full exception text goes to Application Insights, including any scrubbed
-            // message.
-            ServerAnalytics.CurrentRequest.LogEvent(ex.ToString());
+            // The full exception text goes to Application Insights, scrubbed as a whole, stack
+            // trace included.
+            ServerAnalytics.CurrentRequest.LogEvent(this.RemoveSensitiveData(ex.ToString()));
         }
 
         private void RemoveSensitiveData(Exception ex)
         {
-            ex.GetType()
-              .GetField("_message", BindingFlags.NonPublic | BindingFlags.Instance)
-              .SetValue(ex, this.RemoveSensitiveData(ex.Message));
+            var messageField = typeof(Exception).GetField("_message", BindingFlags.NonPublic | BindingFlags.Instance);
+            messageField.SetValue(ex, this.RemoveSensitiveData((string)messageField.GetValue(ex) ?? ex.Message));
 
             if (ex.InnerException != null)
             {
@@ -159,7 +158,7 @@ namespace TelemetryLibrary
             sensitives.Add(Environment.UserName);
             sensitives.Add(Environment.UserDomainName);
 
-            string pattern = "(?:" + string.Join("|", sensitives) + ")";
+            string pattern = "(?:" + string.Join("|", sensitives.ConvertAll(Regex.Escape)) + ")";
 
             return Regex.Replace(textWithSensitiveData, pattern, "<value>", RegexOptions.IgnoreCase);
         }

@@ -239,7 +239,7 @@ namespace TfbEnv
                 case ".bat":
                 case ".cmd":
                     exe = "cmd.exe";
-                    arguments = string.Format("/c {0}", scriptToRun);
+                    arguments = string.Format("/c \"{0}\"", scriptToRun);
                     break;
 
                 default:
@@ -248,9 +248,8 @@ namespace TfbEnv
 
                 case ".ps1":
                     exe = "powershell.exe";
-                    // The path is passed unquoted, so a path containing spaces is split into
-                    // separate arguments.
-                    arguments = string.Format("-ExecutionPolicy RemoteSigned -NoProfile -NonInteractive -File {0}", scriptToRun);
+                    // The path is quoted, so a path containing spaces stays one argument.
+                    arguments = string.Format("-ExecutionPolicy RemoteSigned -NoProfile -NonInteractive -File \"{0}\"", scriptToRun);
                     break;
             }
 
@@ -258,9 +257,9 @@ namespace TfbEnv
             foreach (KeyValuePair<string, string> env in envVars)
             {
                 this.WriteLine("{0} = {1}", env.Key, env.Value);
-                // Add throws if the key already exists in the inherited environment, for example
-                // when the tool runs nested inside another run.
-                startInfo.EnvironmentVariables.Add(env.Key, env.Value);
+                // A variable already in the inherited environment, for example when the tool runs
+                // nested inside another run, takes the new value.
+                startInfo.EnvironmentVariables[env.Key] = env.Value;
             }
 
             startInfo.FileName = exe;
@@ -274,8 +273,10 @@ namespace TfbEnv
             this.WriteLine("Running: {0} {1}", startInfo.FileName, startInfo.Arguments);
             using (Process process = Process.Start(startInfo))
             {
-                // The script gets at most 30 seconds before it is killed. Its output is read only
-                // after it exits.
+                // Both streams are read while the script runs, so a full pipe cannot block it. The
+                // script gets at most 30 seconds before it is killed.
+                var output = process.StandardOutput.ReadToEndAsync();
+                var errors = process.StandardError.ReadToEndAsync();
                 if (!process.WaitForExit(30000))
                 {
                     process.Kill();
@@ -286,7 +287,7 @@ namespace TfbEnv
                 string line;
 
                 // echo stdout
-                using (StreamReader reader = process.StandardOutput)
+                using (StringReader reader = new StringReader(output.Result))
                 {
                     this.WriteLine();
                     while (null != (line = reader.ReadLine()))
@@ -299,7 +300,7 @@ namespace TfbEnv
                 }
 
                 // echo stderr
-                using (StreamReader reader = process.StandardError)
+                using (StringReader reader = new StringReader(errors.Result))
                 {
                     this.WriteLine();
                     while (null != (line = reader.ReadLine()))

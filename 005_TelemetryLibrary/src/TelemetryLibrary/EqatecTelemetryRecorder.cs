@@ -115,7 +115,8 @@ namespace TelemetryLibrary
         {
             // Message has no setter, so the private _message field is overwritten by reflection;
             // this depends on that field name existing in the running framework.
-            typeof(Exception).GetField("_message", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(ex, RemoveSensitiveData(ex.Message));
+            var messageField = typeof(Exception).GetField("_message", BindingFlags.NonPublic | BindingFlags.Instance);
+            messageField.SetValue(ex, RemoveSensitiveData((string)messageField.GetValue(ex) ?? ex.Message));
             // Recurses through the InnerException chain so every message in it is scrubbed.
             if (ex.InnerException != null)
             {
@@ -124,8 +125,8 @@ namespace TelemetryLibrary
         }
 
         /// <summary>
-        /// The names go into the pattern without Regex.Escape, so a name containing regex
-        /// metacharacters changes the match or makes the pattern invalid.
+        /// The names go into the pattern through Regex.Escape, so a name containing regex
+        /// metacharacters matches as it is.
         /// </summary>
         private string RemoveSensitiveData(string textWithSensitiveData)
         {
@@ -141,7 +142,7 @@ namespace TelemetryLibrary
             sensitiveData.Add(Environment.UserDomainName);
 
             // Remove sensitive data
-            string regexPattern = @"(?:" + string.Join("|", sensitiveData) + ")";
+            string regexPattern = @"(?:" + string.Join("|", sensitiveData.ConvertAll(Regex.Escape)) + ")";
             return Regex.Replace(textWithSensitiveData, regexPattern, "<value>", RegexOptions.IgnoreCase);
         }
 

@@ -213,13 +213,16 @@ namespace TfbNotes
                                 // give 100 lines and 60%.
                                 bccr.TotalBlocks = bccr.BlocksCovered + bccr.BlocksNotCovered;
                                 bccr.TotalLines = bccr.LinesCovered + bccr.LinesNotCovered + bccr.LinesPartiallyCovered;
-                                // Both totals must be non-zero before either percentage is set;
-                                // otherwise both stay 0, even when only one total is zero.
-                                if (bccr.TotalBlocks > 0 && bccr.TotalLines > 0)
+                                // Each percentage is set when its own total is non-zero; otherwise
+                                // it stays 0.
+                                if (bccr.TotalBlocks > 0)
                                 {
                                     // Decimal division before the int cast truncates rather than
                                     // rounds, e.g. 2 of 3 blocks gives 66, not 67.
                                     bccr.PercentageBlocksCovered = (int)((decimal)bccr.BlocksCovered / (decimal)bccr.TotalBlocks * 100);
+                                }
+                                if (bccr.TotalLines > 0)
+                                {
                                     bccr.PercentageLinesCovered = (int)((decimal)bccr.LinesCovered / (decimal)bccr.TotalLines * 100);
                                 }
                                 notes.CodeCoverageResults.Add(bccr);
@@ -239,14 +242,16 @@ namespace TfbNotes
                     notes.CodeCoverageResults.LinesCovered = LinesCovered;
                     notes.CodeCoverageResults.TotalBlocks = TotalBlocks;
                     notes.CodeCoverageResults.TotalLines = TotalLines;
-                    // Uses the non-short-circuit &, which has the same result here as && because
-                    // both sides are plain comparisons.
-                    if (TotalBlocks > 0 & TotalLines > 0)
+                    // Each overall percentage is set when its own total is non-zero.
+                    if (TotalBlocks > 0)
                     {
 
                         // Overall percentages come from the summed counts, weighting each module
                         // by its size instead of averaging the module percentages.
                         notes.CodeCoverageResults.PercentageBlocksCovered = (int)((decimal)BlocksCovered / (decimal)TotalBlocks * 100);
+                    }
+                    if (TotalLines > 0)
+                    {
                         notes.CodeCoverageResults.PercentageLinesCovered = (int)((decimal)LinesCovered / (decimal)TotalLines * 100);
                     }
                 }

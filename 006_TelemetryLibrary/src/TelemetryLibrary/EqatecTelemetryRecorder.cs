@@ -134,7 +134,8 @@ namespace TelemetryLibrary
 
         void RemoveSensitiveData(Exception ex)
         {
-            typeof(Exception).GetField("_message", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(ex, RemoveSensitiveData(ex.Message));
+            var messageField = typeof(Exception).GetField("_message", BindingFlags.NonPublic | BindingFlags.Instance);
+            messageField.SetValue(ex, RemoveSensitiveData((string)messageField.GetValue(ex) ?? ex.Message));
 
             if (ex.InnerException != null)
                 RemoveSensitiveData(ex.InnerException);
@@ -149,7 +150,7 @@ namespace TelemetryLibrary
                 Environment.UserDomainName
             };
 
-            var pattern = "(?:" + string.Join("|", wordsToFind) + ")";
+            var pattern = "(?:" + string.Join("|", wordsToFind.ConvertAll(Regex.Escape)) + ")";
             var newMessage = Regex.Replace(textWithSensitiveData, pattern, "<value>", RegexOptions.IgnoreCase);
             return newMessage;
         }

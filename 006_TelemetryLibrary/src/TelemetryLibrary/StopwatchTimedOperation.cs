@@ -79,7 +79,8 @@ namespace TelemetryLibrary
         /// </summary>
         public void Dispose()
         {
-            // we do not have to dispose anything
+            // A pending operation is cancelled; there is nothing else to dispose.
+            Cancel();
         }
     } 
 }

@@ -555,6 +555,9 @@ namespace TfbNuGet
             startInfo.UseShellExecute = false;
             using (Process process = Process.Start(startInfo))
             {
+                // Both streams are read while the tool runs, so a full pipe cannot block it.
+                var output = process.StandardOutput.ReadToEndAsync();
+                var errors = process.StandardError.ReadToEndAsync();
                 if (!process.WaitForExit(30000))
                 {
                     process.Kill();
@@ -562,7 +565,7 @@ namespace TfbNuGet
 
                 var fileNameWithoutPath = Path.GetFileName(fileName);
 
-                using (StreamReader streamReader = process.StandardOutput)
+                using (StringReader streamReader = new StringReader(output.Result))
                 {
                     WriteLine();
                     string line;
@@ -582,7 +585,7 @@ namespace TfbNuGet
                     Write(line);
                 }
 
-                using (StreamReader streamReader = process.StandardError)
+                using (StringReader streamReader = new StringReader(errors.Result))
                 {
                     WriteLine();
                     string line;

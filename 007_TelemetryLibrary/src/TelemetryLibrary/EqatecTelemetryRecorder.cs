@@ -99,8 +99,8 @@ namespace TelemetryLibrary
         private void RemoveSensitiveData(Exception ex)
         {
             // Clean the main exception
-            ex.GetType().GetField("_message", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .SetValue(ex, RemoveSensitiveData(ex.Message));
+            var messageField = typeof(Exception).GetField("_message", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            messageField.SetValue(ex, RemoveSensitiveData((string)messageField.GetValue(ex) ?? ex.Message));
 
             // Clean the inner exceptions
             if (ex.InnerException != null)
@@ -118,10 +118,10 @@ namespace TelemetryLibrary
             sensitiveInformation.Add(Environment.UserName);
             sensitiveInformation.Add(Environment.UserDomainName);
 
-            // The names are joined without Regex.Escape, so regex characters in a machine, user or
-            // domain name change the pattern. An empty entry makes an alternative that matches the
+            // The names are joined through Regex.Escape, so regex characters in a machine, user or
+            // domain name match as they are. An empty entry makes an alternative that matches the
             // empty string.
-            var regexp = "(?:" + string.Join("|", sensitiveInformation) + ")";
+            var regexp = "(?:" + string.Join("|", sensitiveInformation.ConvertAll(Regex.Escape)) + ")";
             return Regex.Replace(textWithSensitiveData, regexp, "<value>", RegexOptions.IgnoreCase);
         }
 

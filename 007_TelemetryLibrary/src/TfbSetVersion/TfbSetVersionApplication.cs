@@ -382,9 +382,9 @@ namespace TfbSetVersion
                 foreach (var branch in branches)
                 {
                     var branchPath = branch.Properties.RootItem.Item;
-                    // The prefix test is ordinal and case-sensitive with no separator check, so
-                    // "$/Proj/Main" also matches "$/Proj/Main2/...".
-                    if (serverFile.StartsWith(branchPath))
+                    // Server paths ignore case, and the prefix ends at a separator, so "$/Proj/Main"
+                    // does not match "$/Proj/Main2/...".
+                    if (serverFile.StartsWith(branchPath + "/", StringComparison.OrdinalIgnoreCase))
                     {
                         var branchName = branchPath.Substring(branchPath.LastIndexOf("/") + 1);
                         WriteLine(ConsoleColor.DarkGray, "  Branch: " + branchName);

@@ -117,10 +117,10 @@ namespace TelemetryLibrary
         private void RemoveSensitiveData(Exception ex)
         {
             // Writes the private _message field through reflection, since Message has no setter.
-            // GetField looks only at the runtime type, so a derived exception type returns null
-            // here and the catch in TrackException handles it.
-            ex.GetType().GetField("_message", BindingFlags.NonPublic | BindingFlags.Instance)
-                        .SetValue(ex, this.RemoveSensitiveData(ex.Message));
+            // The field is Exception's own, so it is found for derived types too, and holds the
+            // message without what a derived type adds to Message.
+            var messageField = typeof(Exception).GetField("_message", BindingFlags.NonPublic | BindingFlags.Instance);
+            messageField.SetValue(ex, this.RemoveSensitiveData((string)messageField.GetValue(ex) ?? ex.Message));
 
             // Recurses down the whole InnerException chain.
             if(ex.InnerException != null)
@@ -138,10 +138,10 @@ namespace TelemetryLibrary
             sensitiveInformation.Add(Environment.UserName);
             sensitiveInformation.Add(Environment.UserDomainName);
 
-            // Values are joined into the pattern without Regex.Escape, so regex characters in a
-            // machine, user or domain name change the match. Example: "PC1|bob|CORP" replaces each
+            // Values are joined into the pattern through Regex.Escape, so regex characters in a
+            // machine, user or domain name match as they are. Example: "PC1|bob|CORP" replaces each
             // of those in the message, ignoring case, with "<value>".
-            var pattern = "(?:" + string.Join("|", sensitiveInformation) + ")";
+            var pattern = "(?:" + string.Join("|", sensitiveInformation.ConvertAll(Regex.Escape)) + ")";
             return Regex.Replace(textWithSensitiveData, pattern, "<value>", RegexOptions.IgnoreCase);
         }
 

@@ -142,15 +142,14 @@ namespace TelemetryLibrary
 
             this.monitor.TrackException(ex);
             monitor.ForceSync();
-            // Logged after scrubbing, but ex.ToString() also holds the stack trace, which
-            // RemoveSensitiveData does not change.
-            ServerAnalytics.CurrentRequest.LogEvent(ex.ToString());
+            // ex.ToString() also holds the stack trace, so the whole text is scrubbed.
+            ServerAnalytics.CurrentRequest.LogEvent(this.RemoveSensitiveData(ex.ToString()));
         }
 
         private void RemoveSensitiveData(Exception ex)
         {
-            ex.GetType().GetField("_message", BindingFlags.NonPublic | BindingFlags.Instance)
-                        .SetValue(ex, this.RemoveSensitiveData(ex.Message));
+            var messageField = typeof(Exception).GetField("_message", BindingFlags.NonPublic | BindingFlags.Instance);
+            messageField.SetValue(ex, this.RemoveSensitiveData((string)messageField.GetValue(ex) ?? ex.Message));
 
             if (ex.InnerException != null)
             {
@@ -167,9 +166,9 @@ namespace TelemetryLibrary
             sensitiveInformation.Add(Environment.UserName);
             sensitiveInformation.Add(Environment.UserDomainName);
 
-            // Names go into the pattern unescaped. Example: with "PC1", "bob" and "CORP" each
+            // Names go into the pattern escaped. Example: with "PC1", "bob" and "CORP" each
             // occurrence in the text, ignoring case, becomes "<value>".
-            var pattern = "(?:" + string.Join("|", sensitiveInformation) + ")";
+            var pattern = "(?:" + string.Join("|", sensitiveInformation.ConvertAll(Regex.Escape)) + ")";
             return Regex.Replace(textWithSensitiveData, pattern, "<value>", RegexOptions.IgnoreCase);
         }
 

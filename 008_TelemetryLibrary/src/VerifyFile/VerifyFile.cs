@@ -10,14 +10,14 @@ namespace VerifyFile
 {
     /// <summary>
     /// Case-insensitive substring test, because string.Contains in .NET Framework 4.5 has no
-    /// StringComparison overload; a null source throws NullReferenceException.
+    /// StringComparison overload; a null source contains nothing.
     /// </summary>
     [Obsolete("Move extension method to BaseLibrary", false)]
     public static class FxExtensions
     {
         public static bool Contains(this string source, string value, StringComparison comparer)
         {
-            return source.IndexOf(value, comparer) >= 0;
+            return source != null && source.IndexOf(value, comparer) >= 0;
         }
     }
 
@@ -181,9 +181,8 @@ namespace VerifyFile
                     WriteLine("  File description  : {0}", fileVersionInfo.FileDescription);
                 }
 
-                // FileDescription is null when the file has no version resource, and the extension
-                // then throws instead of reporting a failure. The same holds for ProductName and
-                // LegalCopyright below.
+                // FileDescription is null when the file has no version resource, and the check then
+                // fails. The same holds for ProductName and LegalCopyright below.
                 if (!fileVersionInfo.FileDescription.Contains(Arguments.FileDescription,StringComparison.CurrentCultureIgnoreCase))
                 {
                     WriteLine();

@@ -144,9 +144,8 @@ namespace TelemetryLibrary
         /// </summary>
         private void RemoveSensitiveData(Exception ex)
         {
-            typeof(Exception)
-                .GetField("_message", BindingFlags.NonPublic | BindingFlags.Instance)
-                .SetValue(ex, this.RemoveSensitiveData(ex.Message));
+            var messageField = typeof(Exception).GetField("_message", BindingFlags.NonPublic | BindingFlags.Instance);
+            messageField.SetValue(ex, this.RemoveSensitiveData((string)messageField.GetValue(ex) ?? ex.Message));
 
             if (ex.InnerException != null)
             {
@@ -155,8 +154,8 @@ namespace TelemetryLibrary
         }
 
         /// <summary>
-        /// Names are joined into the pattern without escaping, so regex characters in them act as
-        /// pattern syntax; matching ignores case.
+        /// Names are joined into the pattern escaped, so regex characters in them match as they
+        /// are; matching ignores case.
         /// </summary>
         private string RemoveSensitiveData(string textWithSensitiveData)
         {
@@ -166,7 +165,7 @@ namespace TelemetryLibrary
             sensitiveData.Add(Environment.UserDomainName);
 
             // For machine "PC1", user "bob" and domain "CORP" the pattern is "(?:PC1|bob|CORP)".
-            string regexSensData = "(?:" + string.Join("|", sensitiveData) + ")";
+            string regexSensData = "(?:" + string.Join("|", sensitiveData.ConvertAll(Regex.Escape)) + ")";
             return Regex.Replace(textWithSensitiveData, regexSensData, "<value>", RegexOptions.IgnoreCase);
         }
 

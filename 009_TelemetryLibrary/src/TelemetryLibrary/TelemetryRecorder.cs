@@ -141,7 +141,7 @@ namespace TelemetryLibrary
 
         /// <summary>
         /// The scrubbed message is sent to EQATEC; Application Insights gets ex.ToString(), which
-        /// also holds the type name and stack trace.
+        /// also holds the type name and stack trace, scrubbed the same way.
         /// </summary>
         public void TrackException(Exception ex)
         {
@@ -157,7 +157,7 @@ namespace TelemetryLibrary
 
             this.monitor.TrackException(ex);
             this.monitor.ForceSync();
-            ServerAnalytics.CurrentRequest.LogEvent(ex.ToString());
+            ServerAnalytics.CurrentRequest.LogEvent(this.RemoveSensitiveData(ex.ToString()));
         }
 
         /// <summary>
@@ -165,9 +165,8 @@ namespace TelemetryLibrary
         /// </summary>
         private void RemoveSensitiveData(Exception ex)
         {
-            typeof(Exception)
-                .GetField("_message", BindingFlags.NonPublic | BindingFlags.Instance)
-                .SetValue(ex, this.RemoveSensitiveData(ex.Message));
+            var messageField = typeof(Exception).GetField("_message", BindingFlags.NonPublic | BindingFlags.Instance);
+            messageField.SetValue(ex, this.RemoveSensitiveData((string)messageField.GetValue(ex) ?? ex.Message));
 
             if (ex.InnerException != null)
             {
@@ -176,7 +175,7 @@ namespace TelemetryLibrary
         }
 
         /// <summary>
-        /// Names are put into the pattern unescaped, and case is ignored when matching.
+        /// Names are put into the pattern escaped, and case is ignored when matching.
         /// </summary>
         private string RemoveSensitiveData(string textWithSensitiveData)
         {
@@ -185,7 +184,7 @@ namespace TelemetryLibrary
             sensitiveData.Add(Environment.UserName);
             sensitiveData.Add(Environment.UserDomainName);
 
-            string regexSensData = "(?:" + string.Join("|", sensitiveData) + ")";
+            string regexSensData = "(?:" + string.Join("|", sensitiveData.ConvertAll(Regex.Escape)) + ")";
             return Regex.Replace(textWithSensitiveData, regexSensData, "<value>", RegexOptions.IgnoreCase);
         }
 
