@@ -99,7 +99,8 @@ namespace TelemetryLibrary
         private void RemoveSensitiveData(Exception ex)
         {
             // Clean the main exception
-            var messageField = typeof(Exception).GetField("_message", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            var messageField = typeof(Exception)
+                .GetField("_message", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
             messageField.SetValue(ex, RemoveSensitiveData((string)messageField.GetValue(ex) ?? ex.Message));
 
             // Clean the inner exceptions
