@@ -171,7 +171,7 @@ namespace CreateZip
         {
             // Full path of the output, used to skip the archive itself when it appears in the
             // input set. A rooted outputFile is returned unchanged by Path.Combine.
-            var thisExe = Path.Combine(Directory.GetCurrentDirectory(), outputFile);
+            var outputPath = Path.Combine(Directory.GetCurrentDirectory(), outputFile);
 
             using (var stream = new FileStream(outputFile, FileMode.OpenOrCreate))
                 using (var arch = new ZipArchive(stream, ZipArchiveMode.Update))
@@ -179,7 +179,7 @@ namespace CreateZip
                     foreach (var file in files)
                     {
                         // Never zip the output, rather, I want this to be a no-op if it is part of the input binaries:
-                        if (String.Compare(file, thisExe, true) == 0)
+                        if (String.Compare(file, outputPath, true) == 0)
                         {
                             WriteLine(@"Skipped: The output file was part of the input set. Ignoring.");
                         }

@@ -113,9 +113,9 @@ public void TrackValue(string featureName, long trackedValue)
             {
                 RemoveSensitiveData(ex);
             }
-            catch (Exception eex)
+            catch (Exception internalEx)
             {
-                monitor.TrackException(eex, "Swallowed exception when trying to remove sensitive information (by using reflection on the internal _message field)");
+                monitor.TrackException(internalEx, "Swallowed exception when trying to remove sensitive information (by using reflection on the internal _message field)");
             }
 
             monitor.TrackException(ex);

@@ -117,9 +117,9 @@ namespace TelemetryLibrary
         {
             var scope = monitor.TrackFeatureStart(featureName);
 
-            var ae = ServerAnalytics.CurrentRequest.StartTimedEvent(ToAppInsightsFeature(featureName));
+            var timedEvent = ServerAnalytics.CurrentRequest.StartTimedEvent(ToAppInsightsFeature(featureName));
 
-            return new TelemetryTimedOperation(featureName, scope, ae);
+            return new TelemetryTimedOperation(featureName, scope, timedEvent);
         }
 
         public void TrackValue(string featureName, long trackedValue)
@@ -135,9 +135,9 @@ namespace TelemetryLibrary
             {
                 RemoveSensitiveData(ex);
             }
-            catch (Exception eex)
+            catch (Exception internalEx)
             {
-                monitor.TrackException(eex, "Swallowed exception when trying to remove sensitive information (by using reflection on the internal _message field)");
+                monitor.TrackException(internalEx, "Swallowed exception when trying to remove sensitive information (by using reflection on the internal _message field)");
             }
 
             monitor.TrackException(ex);

@@ -65,7 +65,7 @@ namespace SendMail
 
             using (var client = new SmtpClient())
             {
-                using (var message1 = new MailMessage())
+                using (var mailMessage = new MailMessage())
                 {
                     client.Host = smtp;
                     client.Port = port;
@@ -83,28 +83,28 @@ namespace SendMail
 
                     // MailAddress parsing throws FormatException for a malformed address; nothing
                     // here catches it, so it reaches the caller of OnExecute.
-                    message1.To.Add(toUser);
-                    message1.From = new MailAddress(fromUser);
-                    message1.Subject = subject;
-                    message1.IsBodyHtml = false;
-                    message1.Body = message;
+                    mailMessage.To.Add(toUser);
+                    mailMessage.From = new MailAddress(fromUser);
+                    mailMessage.Subject = subject;
+                    mailMessage.IsBodyHtml = false;
+                    mailMessage.Body = message;
 
                     // Marks the mail as machine-generated so receiving systems can suppress
                     // auto-replies and vacation notices.
-                    message1.Headers.Add("Precedence", "bulk");
-                    message1.Headers.Add("Auto-Submitted", "yes");
+                    mailMessage.Headers.Add("Precedence", "bulk");
+                    mailMessage.Headers.Add("Auto-Submitted", "yes");
 
                     if (!string.IsNullOrEmpty(fileName))
                     {
-                        // The attachment holds the file open until message1 is disposed, which the
-                        // using block ensures after Send.
+                        // The attachment holds the file open until mailMessage is disposed, which
+                        // the using block ensures after Send.
                         Attachment att = new Attachment(fileName);
-                        message1.Attachments.Add(att);
+                        mailMessage.Attachments.Add(att);
                     }
 
                     // Send throws SmtpException on server or connection failure, so the success
                     // message below is reached only after delivery to the server.
-                    client.Send(message1);
+                    client.Send(mailMessage);
                 }
             }
 

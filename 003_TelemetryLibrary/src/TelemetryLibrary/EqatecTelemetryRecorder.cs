@@ -89,9 +89,9 @@ namespace TelemetryLibrary
             {
                 this.RemoveSensitiveData(ex);
             }
-            catch (Exception ex1)
+            catch (Exception internalEx)
             {
-                monitor.TrackException(ex1, "Swallowed exception when trying to remove sensitive information (by using reflection on the internal _message field)");
+                monitor.TrackException(internalEx, "Swallowed exception when trying to remove sensitive information (by using reflection on the internal _message field)");
             }
 
             monitor.TrackException(ex);

@@ -126,9 +126,9 @@ namespace TelemetryLibrary
             {
                 this.RemoveSensitiveData(ex);
             }
-            catch (Exception innerEx)
+            catch (Exception internalEx)
             {
-                monitor.TrackException(innerEx, "Swallowed exception when trying to remove sensitive information (by using reflection on the internal _message field)");
+                monitor.TrackException(internalEx, "Swallowed exception when trying to remove sensitive information (by using reflection on the internal _message field)");
             }
 
             monitor.TrackException(ex);

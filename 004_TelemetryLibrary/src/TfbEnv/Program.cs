@@ -195,7 +195,7 @@ namespace TfbEnv
         {
             const string fileName = "SetVars.bat";
 
-            StringBuilder guard = new StringBuilder();
+            StringBuilder batchFile = new StringBuilder();
             foreach (KeyValuePair<string, string> env in envVars)
             {
                 this.WriteLine("{0} = {1}", env.Key, env.Value);
@@ -205,10 +205,10 @@ namespace TfbEnv
                 // cmd metacharacters are escaped with a caret, and % is doubled so it is not
                 // expanded. For example, "50% (x)" becomes "50%% ^(x^)".
                 value = Regex.Replace(value, "[\\^&|<>()\"]", "^$0").Replace("%", "%%");
-                guard.AppendFormat("SET {0}={1}{2}", env.Key, value, Environment.NewLine);
+                batchFile.AppendFormat("SET {0}={1}{2}", env.Key, value, Environment.NewLine);
             }
 
-            File.WriteAllText(fileName, guard.ToString());
+            File.WriteAllText(fileName, batchFile.ToString());
 
             WriteLine(ConsoleColor.Cyan, "Written to file: " + fileName);
             WriteLine("Run \"call SetVars.bat\" from your script to get the environment variables.");

@@ -99,9 +99,9 @@ namespace TelemetryLibrary
             {
                 RemoveSensitiveData(ex);
             }
-            catch (Exception innerException)
+            catch (Exception internalEx)
             {
-                monitor.TrackException(innerException, "Swallowed exception when trying to remove sensitive information (by using reflection on the internal _message field)");
+                monitor.TrackException(internalEx, "Swallowed exception when trying to remove sensitive information (by using reflection on the internal _message field)");
             }
 
             //

@@ -259,13 +259,13 @@ namespace TfbNotes
                 //
                 // write output files
                 //
-                string pathT = Path.Combine(tfBuildBinariesDirectory, Arguments.TextFileName);
-                WriteNotesToFile(pathT, notes);
-                WriteLine("Written to: " + pathT);
+                string textFilePath = Path.Combine(tfBuildBinariesDirectory, Arguments.TextFileName);
+                WriteNotesToFile(textFilePath, notes);
+                WriteLine("Written to: " + textFilePath);
 
-                string pathX = Path.Combine(tfBuildBinariesDirectory, Arguments.XmlFileName);
-                WriteNotesToXml(pathX, notes);
-                WriteLine("Written to: " + pathX);
+                string xmlFilePath = Path.Combine(tfBuildBinariesDirectory, Arguments.XmlFileName);
+                WriteNotesToXml(xmlFilePath, notes);
+                WriteLine("Written to: " + xmlFilePath);
             }
             
             // The message always reports two files, since both writers run before this line or an

@@ -90,9 +90,9 @@ namespace TfbNuGet
             Uri symbolServerUrl = Arguments.SymbolServerUrl;
 
             // TF_BUILD_COLLECTIONURI=http://servername:8080/tfs/DefaultCollection/
-            var tfBuildCollectionUriText = Arguments.CollectionUrl;
+            var tfBuildCollectionUri = Arguments.CollectionUrl;
 
-            if (tfBuildCollectionUriText == null)
+            if (tfBuildCollectionUri == null)
             {
                 var receivedCollectionUrl = Environment.GetEnvironmentVariable("TF_BUILD_COLLECTIONURI");
                 if (string.IsNullOrEmpty(receivedCollectionUrl))
@@ -101,7 +101,7 @@ namespace TfbNuGet
                     WriteError("Please make sure TFS 2013 Update 2 is installed or use /collection:<URL> parameter.");
                     return ExitCodes.NothingSucceeded;
                 }
-                tfBuildCollectionUriText = new Uri(receivedCollectionUrl);
+                tfBuildCollectionUri = new Uri(receivedCollectionUrl);
             }
 
             // TF_BUILD_BUILDURI=vstfs:///Build/Build/1476
@@ -228,7 +228,7 @@ namespace TfbNuGet
             if (Arguments.WriteReleaseNotes)
             {
                 changeComment = this.GetLastChangeComment(
-                    tfBuildCollectionUriText,
+                    tfBuildCollectionUri,
                     tfBuildBuildUri);
             }
 

@@ -104,9 +104,9 @@ namespace TelemetryLibrary
                 // being tracked.
                 this.RemoveSensitiveData(ex);
             }
-            catch (Exception doh)
+            catch (Exception internalEx)
             {
-                this.monitor.TrackException(doh, "Swallowed exception when trying to remove sensitive information (by using reflection on the internal _message field)");
+                this.monitor.TrackException(internalEx, "Swallowed exception when trying to remove sensitive information (by using reflection on the internal _message field)");
             }
 
             this.monitor.TrackException(ex);

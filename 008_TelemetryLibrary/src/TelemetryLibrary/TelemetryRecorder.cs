@@ -113,9 +113,9 @@ namespace TelemetryLibrary
             var timingScope = this.monitor.TrackFeatureStart(featureName);
             // One feature opens timers in both backends, and the returned operation ends or
             // cancels them together.
-            var event2 = ServerAnalytics.CurrentRequest.StartTimedEvent(this.ToAppInsightsFeature(featureName));
+            var timedEvent = ServerAnalytics.CurrentRequest.StartTimedEvent(this.ToAppInsightsFeature(featureName));
 
-            return new TelemetryTimedOperation(featureName, timingScope, event2);
+            return new TelemetryTimedOperation(featureName, timingScope, timedEvent);
         }
 
         public void TrackValue(string featureName, long trackedValue)
@@ -135,9 +135,9 @@ namespace TelemetryLibrary
             {
                 this.RemoveSensitiveData(ex);
             }
-            catch (Exception doh)
+            catch (Exception internalEx)
             {
-                this.monitor.TrackException(doh, "Swallowed exception when trying to remove sensitive information (by using reflection on the internal _message field)");
+                this.monitor.TrackException(internalEx, "Swallowed exception when trying to remove sensitive information (by using reflection on the internal _message field)");
             }
 
             this.monitor.TrackException(ex);

@@ -15,9 +15,9 @@ namespace VerifyFile
     [Obsolete("Move extension method to BaseLibrary", false)]
     public static class FxExtensions
     {
-        public static bool Contains(this string source, string value, StringComparison comparer)
+        public static bool Contains(this string source, string value, StringComparison comparisonType)
         {
-            return source != null && source.IndexOf(value, comparer) >= 0;
+            return source != null && source.IndexOf(value, comparisonType) >= 0;
         }
     }
 

@@ -27,8 +27,8 @@ namespace TelemetryLibrary
         {
             // Null is rejected here, but unlike the other recorders an empty name is accepted.
             if (featureName == null) { throw new ArgumentNullException("featureName"); }
-            System.Diagnostics.Stopwatch _watch = System.Diagnostics.Stopwatch.StartNew();
-            return new StopwatchTimedOperation(featureName, _watch);
+            System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
+            return new StopwatchTimedOperation(featureName, watch);
         }
 
         public void TrackValue(string featureName, long trackedValue)

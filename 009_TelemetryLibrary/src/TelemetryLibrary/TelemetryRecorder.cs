@@ -149,10 +149,10 @@ namespace TelemetryLibrary
             {
                 this.RemoveSensitiveData(ex);
             }
-            catch (Exception others)
+            catch (Exception internalEx)
             {
                 // We swallow any exception we may get.
-                this.monitor.TrackException(others, "Swallowed exception when trying to remove sensitive information (by using reflection on the internal _message field)");
+                this.monitor.TrackException(internalEx, "Swallowed exception when trying to remove sensitive information (by using reflection on the internal _message field)");
             }
 
             this.monitor.TrackException(ex);

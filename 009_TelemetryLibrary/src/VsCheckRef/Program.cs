@@ -122,8 +122,8 @@ namespace VsCheckRef
                     var nugetTarget = doc.GetElementsByTagName("Target");
                     foreach (XmlNode node in nugetTarget)
                     {
-                        var project = node.Attributes.GetNamedItem("Name");
-                        if (project != null && String.Compare(project.InnerText, "EnsureNuGetPackageBuildImports", true) == 0)
+                        var targetName = node.Attributes.GetNamedItem("Name");
+                        if (targetName != null && String.Compare(targetName.InnerText, "EnsureNuGetPackageBuildImports", true) == 0)
                         {
                             WriteLine(ConsoleColor.DarkGray, "  Found: <Target> tag.");
                             node.ParentNode.RemoveChild(node);
