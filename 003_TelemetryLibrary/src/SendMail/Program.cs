@@ -98,8 +98,7 @@ namespace SendMail
                     {
                         // The attachment holds the file open until mailMessage is disposed, which
                         // the using block ensures after Send.
-                        Attachment att = new Attachment(fileName);
-                        mailMessage.Attachments.Add(att);
+                        mailMessage.Attachments.Add(new Attachment(fileName));
                     }
 
                     // Send throws SmtpException on server or connection failure, so the success

@@ -428,8 +428,8 @@ namespace TfbEnv
                 {
                     // decimal avoids integer division. The cast to int truncates rather than
                     // rounds, so 99.9 becomes 99.
-                    percentageBlocksCovered = (int)((decimal)blocksCovered / (decimal)totalBlocks * 100);
-                    percentageLinesCovered = (int)((decimal)linesCovered / (decimal)totalLines * 100);
+                    percentageBlocksCovered = (int)((decimal)blocksCovered / totalBlocks * 100);
+                    percentageLinesCovered = (int)((decimal)linesCovered / totalLines * 100);
                     return;
                 }
             }

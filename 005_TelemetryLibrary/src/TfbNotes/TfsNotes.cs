@@ -106,7 +106,7 @@ namespace TfbNotes
                 IBuildDetail buildDetail = teamBuild.GetBuild(new Uri(tfBuildBuildUri));
 
                 WriteLine(ConsoleColor.DarkGray, "Build {0}, started at: {1} ({2:g} ago)",
-                    buildDetail.BuildNumber, buildDetail.StartTime, global::System.DateTime.Now - buildDetail.StartTime);
+                    buildDetail.BuildNumber, buildDetail.StartTime, DateTime.Now - buildDetail.StartTime);
 
                 // Get the changesets associated with the build.
                 // Do not worry if no changesets were returned when the build was created with
@@ -219,11 +219,11 @@ namespace TfbNotes
                                 {
                                     // Decimal division before the int cast truncates rather than
                                     // rounds, e.g. 2 of 3 blocks gives 66, not 67.
-                                    bccr.PercentageBlocksCovered = (int)((decimal)bccr.BlocksCovered / (decimal)bccr.TotalBlocks * 100);
+                                    bccr.PercentageBlocksCovered = (int)((decimal)bccr.BlocksCovered / bccr.TotalBlocks * 100);
                                 }
                                 if (bccr.TotalLines > 0)
                                 {
-                                    bccr.PercentageLinesCovered = (int)((decimal)bccr.LinesCovered / (decimal)bccr.TotalLines * 100);
+                                    bccr.PercentageLinesCovered = (int)((decimal)bccr.LinesCovered / bccr.TotalLines * 100);
                                 }
                                 notes.CodeCoverageResults.Add(bccr);
                                 BlocksCovered += bccr.BlocksCovered;
@@ -248,11 +248,11 @@ namespace TfbNotes
 
                         // Overall percentages come from the summed counts, weighting each module
                         // by its size instead of averaging the module percentages.
-                        notes.CodeCoverageResults.PercentageBlocksCovered = (int)((decimal)BlocksCovered / (decimal)TotalBlocks * 100);
+                        notes.CodeCoverageResults.PercentageBlocksCovered = (int)((decimal)BlocksCovered / TotalBlocks * 100);
                     }
                     if (TotalLines > 0)
                     {
-                        notes.CodeCoverageResults.PercentageLinesCovered = (int)((decimal)LinesCovered / (decimal)TotalLines * 100);
+                        notes.CodeCoverageResults.PercentageLinesCovered = (int)((decimal)LinesCovered / TotalLines * 100);
                     }
                 }
                 
@@ -270,7 +270,7 @@ namespace TfbNotes
             
             // The message always reports two files, since both writers run before this line or an
             // exception ends the run.
-            WriteLine("Done. 2 files written. Time elapsed: " + ((TimeSpan)sw.Elapsed).ToHumanReadableString());
+            WriteLine("Done. 2 files written. Time elapsed: " + sw.Elapsed.ToHumanReadableString());
             return ExitCodes.Success;
         }
 

@@ -151,8 +151,7 @@ namespace TelemetryLibrary
             };
 
             var pattern = "(?:" + string.Join("|", wordsToFind.ConvertAll(Regex.Escape)) + ")";
-            var newMessage = Regex.Replace(textWithSensitiveData, pattern, "<value>", RegexOptions.IgnoreCase);
-            return newMessage;
+            return Regex.Replace(textWithSensitiveData, pattern, "<value>", RegexOptions.IgnoreCase);
         }
 
         string ToAppInsightsFeature(string featureName)

@@ -244,7 +244,7 @@ namespace TfbNuGet
                 string versionToUpdate = versionString;
 
                 // when .csproj file is present, don't override version by default
-                string projFile = Path.Combine(Path.ChangeExtension(nuSpecFile, "csproj"));
+                string projFile = Path.ChangeExtension(nuSpecFile, "csproj");
 
                 if (File.Exists(projFile))
                 {
@@ -253,7 +253,7 @@ namespace TfbNuGet
                     WriteLine("Found .csproj file: {0}. Will not set <version> by default.", projFile);
                 }
 
-                projFile = Path.Combine(Path.ChangeExtension(nuSpecFile, "vbproj"));
+                projFile = Path.ChangeExtension(nuSpecFile, "vbproj");
 
                 if (File.Exists(projFile))
                 {

@@ -30,8 +30,7 @@ namespace TelemetryLibrary
             }
 
             var stopWatch = Stopwatch.StartNew();
-            var timedOperation = new StopwatchTimedOperation(featureName, stopWatch);
-            return timedOperation;
+            return new StopwatchTimedOperation(featureName, stopWatch);
         }
 
         public void TrackValue(string featureName, long trackedValue)

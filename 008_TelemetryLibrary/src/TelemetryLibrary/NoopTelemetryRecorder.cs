@@ -29,9 +29,7 @@ namespace TelemetryLibrary
             }
 
             var watch = Stopwatch.StartNew();
-            var telemetryTimedOperation = new StopwatchTimedOperation(featureName, watch);
-
-            return telemetryTimedOperation;
+            return new StopwatchTimedOperation(featureName, watch);
         }
 
         public void TrackValue(string featureName, long trackedValue)

@@ -47,7 +47,7 @@ namespace TelemetryLibrary
         public TimeSpan End()
         {
             this._watch.Stop();
-            return this._watch.Elapsed; ;
+            return this._watch.Elapsed;
         }
 
         public void Cancel()

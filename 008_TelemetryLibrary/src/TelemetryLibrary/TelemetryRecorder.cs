@@ -50,10 +50,9 @@ namespace TelemetryLibrary
 
         private static void InitializeAppInsights(string appInsightsKey)
         {
-            const bool capturingClientIpAddress = false;
             // IP collection is turned off and ClientIPAddress is cleared below, so the request
             // records no address.
-            ServerAnalytics.CollectClientIPAddress = capturingClientIpAddress;
+            ServerAnalytics.CollectClientIPAddress = false;
 
             ServerAnalytics.Start(appInsightsKey);
             // Events are held back until Start sets Enabled to true.

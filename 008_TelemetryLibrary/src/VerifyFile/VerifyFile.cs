@@ -228,7 +228,7 @@ namespace VerifyFile
             {
                 // ChangeExtension replaces only the last extension, so "App.exe" becomes
                 // "App.Version.txt" beside the input. An existing file is overwritten.
-                var filePath = Path.Combine(Path.ChangeExtension(fileName, ".Version.txt"));
+                var filePath = Path.ChangeExtension(fileName, ".Version.txt");
                 File.WriteAllText(filePath,fileVersionInfo.FileVersion);
                 WriteLine("  Created : {0}", filePath);
             }
