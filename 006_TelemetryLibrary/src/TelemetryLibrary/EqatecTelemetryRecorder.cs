@@ -39,7 +39,7 @@ namespace TelemetryLibrary
         }
 
         /// <summary>
-        ///     Starts the telemerik telemetry recording.
+        ///     Starts the Telerik telemetry recording.
         /// </summary>
         public void Start()
         {
