@@ -9,7 +9,7 @@ namespace InternalLibrary
 {
     /// <summary>
     /// Base of every tool: reads and checks the command line, runs OnExecute with the run timed
-    /// and failures reported through the part's telemetry recorder, and sets the exit code.
+    /// and failures reported through the tool's own telemetry recorder, and sets the exit code.
     /// </summary>
     public abstract class TfsBuildTool<T> where T : ArgumentsBase, new()
     {

@@ -7,7 +7,7 @@ namespace BuildTools.Tests
 {
     public class CreateZipTests
     {
-        private readonly Tool tool = new Tool("001_TelemetryLibrary", "CreateZip");
+        private readonly Tool tool = new Tool("CreateZip");
         private readonly string folder = Tool.NewFolder();
 
         public CreateZipTests()

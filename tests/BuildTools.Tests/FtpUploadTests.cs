@@ -6,7 +6,7 @@ namespace BuildTools.Tests
 {
     public class FtpUploadTests
     {
-        private readonly Tool tool = new Tool("002_TelemetryLibrary", "FtpUpload");
+        private readonly Tool tool = new Tool("FtpUpload");
         private readonly string folder = Tool.NewFolder();
         private readonly string served = Tool.NewFolder();
 

@@ -6,7 +6,7 @@ namespace BuildTools.Tests
 {
     public class SendMailTests
     {
-        private readonly Tool tool = new Tool("003_TelemetryLibrary", "SendMail");
+        private readonly Tool tool = new Tool("SendMail");
         private readonly string folder = Tool.NewFolder();
 
         private string[] Mail(int port, params string[] args)

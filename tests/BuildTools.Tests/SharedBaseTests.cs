@@ -106,7 +106,7 @@ namespace BuildTools.Tests
         [Fact]
         public void ToolPrintsUsageForQuestionMark()
         {
-            var tool = new Tool("008_TelemetryLibrary", "VerifyFile");
+            var tool = new Tool("VerifyFile");
 
             Assert.Equal(0, tool.Run(Tool.NewFolder(), "/?"));
             Assert.Contains("Usage: VerifyFile", tool.Output);
@@ -117,7 +117,7 @@ namespace BuildTools.Tests
         [Fact]
         public void ToolRefusesBadCommandLineWithUsage()
         {
-            var tool = new Tool("009_TelemetryLibrary", "VsCheckRef");
+            var tool = new Tool("VsCheckRef");
 
             Assert.Equal((int)ExitCodes.UnrecognizedCommand, tool.Run(Tool.NewFolder(), "/Version:12.0.0.0"));
             Assert.Contains("Missing required parameter: /Name", tool.Error);
@@ -132,7 +132,7 @@ namespace BuildTools.Tests
         {
             var folder = Tool.NewFolder();
             File.WriteAllText(Path.Combine(folder, "a.txt"), "a");
-            var tool = new Tool("001_TelemetryLibrary", "CreateZip");
+            var tool = new Tool("CreateZip");
 
             Assert.Equal(0, tool.Run(folder, "/in:a.txt"));
             Assert.Equal(

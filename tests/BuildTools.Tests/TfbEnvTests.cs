@@ -5,7 +5,7 @@ namespace BuildTools.Tests
 {
     public class TfbEnvTests
     {
-        private readonly Tool tool = new Tool("004_TelemetryLibrary", "TfbEnv");
+        private readonly Tool tool = new Tool("TfbEnv");
         private readonly string folder = Tool.NewFolder();
 
         public TfbEnvTests()

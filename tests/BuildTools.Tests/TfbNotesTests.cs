@@ -7,7 +7,7 @@ namespace BuildTools.Tests
 {
     public class TfbNotesTests
     {
-        private readonly Tool tool = new Tool("005_TelemetryLibrary", "TfbNotes");
+        private readonly Tool tool = new Tool("TfbNotes");
         private readonly string folder = Tool.NewFolder();
 
         public TfbNotesTests()

@@ -25,7 +25,7 @@ namespace BuildTools.Tests
   </files>
 </package>";
 
-        private readonly Tool tool = new Tool("006_TelemetryLibrary", "TfbNuGet");
+        private readonly Tool tool = new Tool("TfbNuGet");
         private readonly string folder = Tool.NewFolder();
         private readonly string nuSpecFile;
 

@@ -6,7 +6,7 @@ namespace BuildTools.Tests
 {
     public class TfbSetVersionTests
     {
-        private readonly Tool tool = new Tool("007_TelemetryLibrary", "TfbSetVersion");
+        private readonly Tool tool = new Tool("TfbSetVersion");
         private readonly string folder = Tool.NewFolder();
         private readonly string csharpFile;
         private readonly string basicFile;

@@ -5,14 +5,14 @@ namespace BuildTools.Tests
 {
     public class VerifyFileTests
     {
-        private readonly Tool tool = new Tool("008_TelemetryLibrary", "VerifyFile");
+        private readonly Tool tool = new Tool("VerifyFile");
         private readonly string folder = Tool.NewFolder();
 
         public VerifyFileTests()
         {
             // The suite's own built tools carry the version resources to verify.
-            File.Copy(new Tool("001_TelemetryLibrary", "CreateZip").ExePath, Path.Combine(this.folder, "CreateZip.exe"));
-            File.Copy(new Tool("009_TelemetryLibrary", "VsCheckRef").ExePath, Path.Combine(this.folder, "VsCheckRef.exe"));
+            File.Copy(new Tool("CreateZip").ExePath, Path.Combine(this.folder, "CreateZip.exe"));
+            File.Copy(new Tool("VsCheckRef").ExePath, Path.Combine(this.folder, "VsCheckRef.exe"));
         }
 
         [Fact]

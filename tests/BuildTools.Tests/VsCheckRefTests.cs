@@ -19,7 +19,7 @@ namespace BuildTools.Tests
   </Target>
 </Project>";
 
-        private readonly Tool tool = new Tool("009_TelemetryLibrary", "VsCheckRef");
+        private readonly Tool tool = new Tool("VsCheckRef");
         private readonly string folder = Tool.NewFolder();
 
         private string WriteProject(string path, string version)
