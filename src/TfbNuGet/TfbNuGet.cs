@@ -628,17 +628,17 @@ namespace TfbNuGet
 
         private string GetNuGetExePath(string searchPath)
         {
-            var alternative1 = @".nuget\nuget.exe";
-            if (File.Exists(alternative1))
+            var nuGetInSolutionFolder = @".nuget\nuget.exe";
+            if (File.Exists(nuGetInSolutionFolder))
             {
-                return alternative1;
+                return nuGetInSolutionFolder;
             }
 
             string tfbNuGetDir = Path.GetDirectoryName(ExeName);
-            var alternative2 = Path.Combine(tfbNuGetDir, "nuget.exe");
-            if (File.Exists(alternative2))
+            var nuGetBesideTool = Path.Combine(tfbNuGetDir, "nuget.exe");
+            if (File.Exists(nuGetBesideTool))
             {
-                return alternative2;
+                return nuGetBesideTool;
             }
 
             var candidates = Directory.GetFiles(searchPath, "nuget.exe", SearchOption.AllDirectories);
